@@ -34,8 +34,10 @@ class Launcher : Form {
  // Start in the tray is offered only when no start is running and the service is not up, matching
  // the guard at the top of StartService.
  trayMenu.Opening+=delegate{trayOpen.Enabled=open.Enabled;trayStart.Enabled=!starting&&!stop.Enabled;trayStop.Enabled=stop.Enabled;};tray.DoubleClick+=delegate{RestoreWorkbench();};tray.Visible=true;
-  // closing is checked so the hide does not fire during shutdown.
-  Resize+=delegate{if(WindowState==FormWindowState.Minimized&&!closing)HideToTray();};
+  // Only a visible form hides, so a Resize raised while a hidden form gets its new handle (when
+  // RestoreWorkbench sets ShowInTaskbar) does not hide it again; closing is checked so the hide does
+  // not fire during shutdown.
+  Resize+=delegate{if(WindowState==FormWindowState.Minimized&&Visible&&!closing)HideToTray();};
   if(selfTest){Opacity=0;ShowInTaskbar=false;}
   // The self-test checks minimize-to-tray, that the hidden service still answers health, that
   // restore and close-to-tray keep the same process id, that Cancel keeps the window, and tray
