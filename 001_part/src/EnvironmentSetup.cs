@@ -45,21 +45,24 @@ internal class EnvironmentSetup : Form {
     }
     static string Command(string file, string args) {
         try {
-            var p = new Process {
+            using (var p = new Process {
                 StartInfo = new ProcessStartInfo(file, args) {
                     UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true
                 }
-            };
-            p.Start();
-            // Both streams are drained asynchronously before waiting, so a child that fills one
-            // pipe buffer cannot block while the other is still unread.
-            Task<string> o = p.StandardOutput.ReadToEndAsync(), r = p.StandardError.ReadToEndAsync();
-            // The process gets 10 seconds (10000 ms). Past that it is killed and reported as timed
-            // out instead of freezing the check.
-            if(!p.WaitForExit(10000)) { p.Kill(); return "检查超时，请确认软件已启动。"; }
-            // A zero exit code shows trimmed stdout; any other code shows trimmed stderr. A
-            // failure to start, such as a missing executable, is caught below.
-            return p.ExitCode == 0 ? o.Result.Trim() : "尚未就绪：" + r.Result.Trim();
+            }) {
+                p.Start();
+                using (p.StandardOutput) using (p.StandardError) {
+                    // Both streams are drained asynchronously before waiting, so a child that fills one
+                    // pipe buffer cannot block while the other is still unread.
+                    Task<string> o = p.StandardOutput.ReadToEndAsync(), r = p.StandardError.ReadToEndAsync();
+                    // The process gets 10 seconds (10000 ms). Past that it is killed and reported as timed
+                    // out instead of freezing the check.
+                    if(!p.WaitForExit(10000)) { p.Kill(); return "检查超时，请确认软件已启动。"; }
+                    // A zero exit code shows trimmed stdout; any other code shows trimmed stderr. A
+                    // failure to start, such as a missing executable, is caught below.
+                    return p.ExitCode == 0 ? o.Result.Trim() : "尚未就绪：" + r.Result.Trim();
+                }
+            }
         } catch { return "未找到，请先安装。"; }
     }
     async Task Check() {
