@@ -12,7 +12,7 @@ internal class EnvironmentSetup : Form {
         Text = "Cell AI Data · 首次环境安装 V" + Application.ProductVersion;
         ClientSize = new System.Drawing.Size(760, 500);
         StartPosition = FormStartPosition.CenterScreen;
-        this.Font = new System.Drawing.Font("Microsoft YaHei UI", 10f);
+        Font = new System.Drawing.Font("Microsoft YaHei UI", 10f);
         Label note = new Label { Left = 20, Top = 16, Width = 720, Height = 75, Text = "Python 已随本安装包自动安装，无需安装系统 Python、Docker 或 WSL。需要 AI 生成代码时才需安装并登录 Codex。运行已有脚本无需模型账号；执行前请检查代码并确认。" };
         Controls.Add(note);
         Add("安装 Codex（用于生成）", 20, 100, () => Install("OpenAI.Codex"));
@@ -54,13 +54,13 @@ internal class EnvironmentSetup : Form {
                 using (p.StandardOutput) using (p.StandardError) {
                     // Both streams are drained asynchronously before waiting, so a child that fills one
                     // pipe buffer cannot block while the other is still unread.
-                    Task<string> o = p.StandardOutput.ReadToEndAsync(), r = p.StandardError.ReadToEndAsync();
+                    Task<string> output = p.StandardOutput.ReadToEndAsync(), error = p.StandardError.ReadToEndAsync();
                     // The process gets 10 seconds (10000 ms). Past that it is killed and reported as timed
                     // out instead of freezing the check.
                     if(!p.WaitForExit(10000)) { p.Kill(); return "检查超时，请确认软件已启动。"; }
                     // A zero exit code shows trimmed stdout; any other code shows trimmed stderr. A
                     // failure to start, such as a missing executable, is caught below.
-                    return p.ExitCode == 0 ? o.Result.Trim() : "尚未就绪：" + r.Result.Trim();
+                    return p.ExitCode == 0 ? output.Result.Trim() : "尚未就绪：" + error.Result.Trim();
                 }
             }
         } catch { return "未找到，请先安装。"; }
